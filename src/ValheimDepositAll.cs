@@ -99,9 +99,8 @@ namespace ValheimDepositAll
             }
             HarmonyLib.Patches patchInfo = Harmony.GetPatchInfo(UpdateRecipeMethod);
             // Null patch info or a null list counts as zero.
-            int postCount = patchInfo?.Postfixes?.Count ?? 0;
             Log.LogInfo("[DepositAll][diag] InventoryGui.UpdateRecipe: prefix=" +
-                        (patchInfo?.Prefixes?.Count ?? 0) + ", postfix=" + postCount);
+                        (patchInfo?.Prefixes?.Count ?? 0) + ", postfix=" + (patchInfo?.Postfixes?.Count ?? 0));
         }
 
         private void OnDestroy()
@@ -551,8 +550,7 @@ namespace ValheimDepositAll
             // when cloning failed.
             if (_buttonGo == null) return;
 
-            bool visible = true;
-            if (_buttonGo.activeSelf != visible) _buttonGo.SetActive(visible);
+            if (!_buttonGo.activeSelf) _buttonGo.SetActive(true);
 
             var btn = _buttonGo.GetComponent<Button>();
             if (btn != null)
