@@ -459,7 +459,7 @@ namespace ValheimDepositAll
         /// Changed(bool, bool) is looked up by reflection. If it is not found, MChanged is null and
         /// NotifyChanged does nothing.
         /// </summary>
-        private static readonly System.Reflection.MethodInfo MChanged =
+        private static readonly MethodInfo MChanged =
             AccessTools.Method(typeof(Inventory), "Changed", new[] { typeof(bool), typeof(bool) });
 
         private static void NotifyChanged(Inventory inv)
@@ -497,8 +497,8 @@ namespace ValheimDepositAll
                 }
                 else
                 {
-                    zh += "，" + string.Join("，", reasonsZh.ToArray()) + "，留在身上";
-                    en += ", " + string.Join(", ", reasonsEn.ToArray()) + ", kept in inventory";
+                    zh += "，" + string.Join("，", reasonsZh) + "，留在身上";
+                    en += ", " + string.Join(", ", reasonsEn) + ", kept in inventory";
                 }
             }
             return Patches.L(zh, en);
@@ -660,7 +660,7 @@ namespace ValheimDepositAll
                 DepositAllPlugin.Log.LogInfo("[DepositAll] 已添加界面按钮：父节点=" + parent.name +
                     "，布局组=" + (layout != null ? layout.GetType().Name : "无") +
                     "，父父节点布局组=" + (gp != null ? gp.GetType().Name : "无") +
-                    "，" + "兄弟数=" + parent.childCount +
+                    "，兄弟数=" + parent.childCount +
                     "，制作按钮兄弟序号=" + craftBtn.GetSiblingIndex());
             }
             catch (System.Exception e)
