@@ -597,10 +597,10 @@ namespace ValheimDepositAll
             // group puts it next to the craft button.
             go.transform.SetSiblingIndex(craftBtn.GetSiblingIndex() + 1);
 
-            var tipC = go.GetComponent<UITooltip>();
+            var tooltip = go.GetComponent<UITooltip>();
             // The tooltip copied from the craft button would show the craft text on hover, so it
             // is removed.
-            if (tipC != null) Object.Destroy(tipC);
+            if (tooltip != null) Object.Destroy(tooltip);
 
             // 删掉克隆按钮自带的文字，改用下面自建的独立 TMP_Text 显示。
             TMP_Text clonedText = go.GetComponentInChildren<TMP_Text>(true);
