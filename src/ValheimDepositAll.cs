@@ -488,8 +488,8 @@ namespace ValheimDepositAll
                     reasonsEn.Add(r.LeftoverNoSpace + " did not fit (full)");
                 }
                 // This branch can only run if the two reason counts are both zero while Leftover
-                // is positive. Since Moved items are split by reason, it serves only as a fallback
-                // wording.
+                // is positive. Since every leftover unit is given a reason, it serves only as a
+                // fallback wording.
                 if (reasonsZh.Count == 0)
                 {
                     zh += "，" + r.Leftover + " 件留在身上";
